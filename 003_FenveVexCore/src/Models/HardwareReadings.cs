@@ -8,8 +8,8 @@ public sealed record CpuReading(
     double? TemperatureC,
     double? Voltage,
     double? FanRpm,
-    IReadOnlyList<double> PerCoreLoad,
-    IReadOnlyList<double> PerCoreClockMhz,
+    IReadOnlyList<double>? PerCoreLoad,
+    IReadOnlyList<double>? PerCoreClockMhz = null,
     // CPU package power, in watts. Null when the chip doesn't expose a package
     // power sensor.
     double? PackagePowerW = null,
