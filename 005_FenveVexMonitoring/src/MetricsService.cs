@@ -336,9 +336,9 @@ public sealed class MetricsService : IMetricsService, IDisposable
             Ram: ram,
             Gpus: gpus ?? new List<GpuReading>(),
             Drives: drives,
-            Network: network,
+            Adapters: network,
             Sensors: sensors ?? new List<SensorReading>(),
-            SensorStatusReason: cpu?.PackagePowerW is null && !_sensorsUnsupported ? _sensorHint : null);
+            SensorHint: cpu?.PackagePowerW is null && !_sensorsUnsupported ? _sensorHint : null);
     }
 
     public void Dispose()
