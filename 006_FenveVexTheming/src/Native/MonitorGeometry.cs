@@ -1,4 +1,3 @@
-using FenveVex.Core.Extensions;
 using System.Runtime.InteropServices;
 using System.Windows;
 

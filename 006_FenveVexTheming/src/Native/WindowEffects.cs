@@ -73,7 +73,7 @@ public static class WindowEffects
             try
             {
                 Marshal.StructureToPtr(accent, data.Data, false);
-                return NativeMethods.SetWindowCompositionAttribute(handle, ref data) == 0;
+                return NativeMethods.SetWindowCompositionAttribute(handle, ref data) != 0;
             }
             finally
             {
