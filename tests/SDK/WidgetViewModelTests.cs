@@ -1,6 +1,5 @@
 using FenveVex.Core.Models;
 using FenveVex.Core.Threading;
-using FenveVex.SDK.Session;
 using FenveVex.SDK.Widgets;
 using Xunit;
 
@@ -14,15 +13,6 @@ public sealed class WidgetViewModelTests
         public bool IsOnUiThread => false;
         public void RunOnUiThread(Action action) => Pending.Enqueue(action);
         public void Drain() { while (Pending.Count > 0) Pending.Dequeue()(); }
-    }
-
-    private sealed class Session : ISessionContext
-    {
-        public MetricsSnapshot Latest => MetricsSnapshot.Empty;
-        public event Action<MetricsSnapshot>? SnapshotReceived;
-        public bool IsRunning => true;
-        public TimeSpan PollInterval => TimeSpan.FromSeconds(1);
-        public void Publish(MetricsSnapshot s) => SnapshotReceived?.Invoke(s);
     }
 
     private sealed class Settings : WidgetSettings;
@@ -42,7 +32,7 @@ public sealed class WidgetViewModelTests
     public void ActivatedViewModelReceivesSnapshotsOnTheUiThreadUntilDeactivated()
     {
         var marshaller = new QueueMarshaller();
-        var session = new Session();
+        var session = new TestSession();
         var vm = new CountingViewModel(marshaller);
 
         vm.Activate(session);

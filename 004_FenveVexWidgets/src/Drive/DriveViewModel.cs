@@ -9,19 +9,6 @@ using FenveVex.Widgets.Common;
 
 namespace FenveVex.Widgets.Drive;
 
-/// <summary>Formatted rows backing the drive strips.</summary>
-public sealed class DriveItem
-{
-    public string Name { get; set; } = "C";
-    public double UsedPercent { get; set; }
-    public string UsedText { get; set; } = "0%";
-    public string FreeText { get; set; } = "— available";
-    public string TotalText { get; set; } = "—";
-
-    /// <summary>True when free space is under the configured low-space threshold.</summary>
-    public bool IsLow { get; set; }
-}
-
 /// <summary>Storage readings: capacity per drive plus combined read/write activity.</summary>
 public sealed class DriveViewModel : HardwareWidgetViewModel
 {

@@ -1,4 +1,6 @@
+using FenveVex.Core.History;
 using FenveVex.Core.Models;
+using FenveVex.Core.Mvvm;
 using FenveVex.Core.Threading;
 using FenveVex.Core.Units;
 using FenveVex.Widgets.Common;
@@ -50,9 +52,33 @@ public sealed class GpuViewModel : HardwareWidgetViewModel
     /// </summary>
     private double _maxClockSeen = 1;
 
+    private HistoryBuffer _vramHistoryBuffer;
+
+    private double[] _vramHistory = Array.Empty<double>();
+
+    private bool _showSparkline = true;
+
     public GpuViewModel(IThreadMarshaller marshaller, GpuSettings settings)
         : base(marshaller, settings, settings.HistoryCapacity)
     {
+        _vramHistoryBuffer = new HistoryBuffer(GraphCapacity);
+        ToggleSparklineCommand = new RelayCommand(() => ShowSparkline = !ShowSparkline);
+    }
+
+    /// <summary>Clicking a metric card shows or hides the sparklines on both cards.</summary>
+    public RelayCommand ToggleSparklineCommand { get; }
+
+    public bool ShowSparkline
+    {
+        get => _showSparkline;
+        private set => SetProperty(ref _showSparkline, value);
+    }
+
+    /// <summary>VRAM percent history for the VRAM card's sparkline, oldest first.</summary>
+    public double[] VramHistory
+    {
+        get => _vramHistory;
+        private set => SetProperty(ref _vramHistory, value);
     }
 
     public GpuSettings Options => (GpuSettings)Settings;
@@ -179,6 +205,8 @@ public sealed class GpuViewModel : HardwareWidgetViewModel
     {
         // Keeps the graph length in step with the time span setting after the user changes it.
         ResizeHistory(Options.HistoryCapacity);
+        _vramHistoryBuffer = Resize(_vramHistoryBuffer, Options.HistoryCapacity);
+        VramHistory = _vramHistoryBuffer.ToArray();
     }
 
     protected override void Update(MetricsSnapshot snapshot)
@@ -216,6 +244,8 @@ public sealed class GpuViewModel : HardwareWidgetViewModel
             VramPercent = 0;
             VramPercentText = "—";
         }
+        _vramHistoryBuffer.Add(VramPercent);
+        VramHistory = _vramHistoryBuffer.ToArray();
 
         // Prefers used/total bytes; a zero total falls back to the percent so nothing is divided
         // by zero.

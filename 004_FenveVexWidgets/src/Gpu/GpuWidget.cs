@@ -22,7 +22,7 @@ public sealed class GpuWidget : WidgetBase<GpuSettings, GpuViewModel>
     /// Built just like the media widget: the shared marshaller plus this widget's settings.
     /// </summary>
     protected override GpuViewModel CreateViewModel(IServiceProvider services, GpuSettings settings)
-        => new(GetMarshaller(services), settings);
+        => new(services.GetMarshaller(), settings);
 
     protected override FrameworkElement CreateView(GpuViewModel viewModel) => new GpuView();
 }

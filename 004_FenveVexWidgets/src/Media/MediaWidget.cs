@@ -22,7 +22,7 @@ public sealed class MediaWidget : WidgetBase<MediaSettings, MediaViewModel>
     /// this widget's settings.
     /// </summary>
     protected override MediaViewModel CreateViewModel(IServiceProvider services, MediaSettings settings)
-        => new(GetMarshaller(services), settings);
+        => new(services.GetMarshaller(), settings);
 
     /// <summary>
     /// The view model is not passed to the view here, so binding it is left to the base class.
