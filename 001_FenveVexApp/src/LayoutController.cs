@@ -560,7 +560,7 @@ public sealed class LayoutController : IDisposable
             window.MoveTo(fallback.X, fallback.Y);
             // Writes the new position back into the layout through the window's own placement
             // capture.
-            window.CapturePlacement(immediate: false);
+            window.CapturePlacement();
         }
         // A save is scheduled even when nothing moved. The debounce makes the extra call cheap.
         ScheduleSave();
@@ -1313,7 +1313,7 @@ public sealed class LayoutController : IDisposable
     {
         foreach (var windowId in _detachedWindows.Values.ToArray())
             if (_widgetWindows.TryGetHost(windowId, out var host) && host is WidgetWindow window)
-                window.CapturePlacement(immediate: false);
+                window.CapturePlacement();
         // Cancelled so a debounced save of an older snapshot cannot overwrite this direct write.
         _saveCts?.Cancel();
         _layouts.SaveActive(_current.Clone());
@@ -1328,7 +1328,7 @@ public sealed class LayoutController : IDisposable
         // Same "capture sizes from the host" path that FlushState takes, so the last resize is written.
         foreach (var windowId in _detachedWindows.Values.ToArray())
             if (_widgetWindows.TryGetHost(windowId, out var host) && host is WidgetWindow window)
-                window.CapturePlacement(immediate: false);
+                window.CapturePlacement();
         // Cancelled and cleared before the final write.
         _saveCts?.Cancel(); // a pending debounced save must not write AFTER the final write below
         _saveCts = null;
@@ -1584,7 +1584,7 @@ public sealed class LayoutController : IDisposable
             window.Width *= large ? 1.35 : 1 / 1.35;
             window.ApplyContentSizing(large);
             // Records the new size and position in the layout.
-            window.CapturePlacement(immediate: false);
+            window.CapturePlacement();
         }
         _sidebar.RefreshWidgetSizes();
         ScheduleSave();

@@ -366,7 +366,7 @@ public sealed class TrayService : IDisposable
         {
             if (Application.Current is App application)
             {
-                await application.CheckUpdatesAsync(userInitiated: true);
+                await application.CheckUpdatesAsync(manual: true);
             }
         };
         menu.Items.Add(updates);

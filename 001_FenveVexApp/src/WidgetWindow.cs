@@ -342,7 +342,7 @@ namespace FenveVex.App
 
         public void RefreshCardAppearance()
         {
-            CardAppearance.Apply(this, _cardOpacity, showFrame: _settings.ShowCardFrame, polished: true);
+            CardAppearance.Apply(this, _cardOpacity, showFrame: _settings.ShowCardFrame);
             // Only a content wrapper that is a Border is adjusted. Other views are left as they
             // are.
             if (_instance.View is ContentControl host && host.Content is Border wrapper)
