@@ -19,7 +19,7 @@ public sealed class CoreRulesTests
     [Theory]
     [InlineData(1023, "1023 B")]
     [InlineData(1024, "1 KB")]
-    [InlineData(1024 * 1024 - 1, "1024 KB")]
+    [InlineData(1024 * 1024, "1 MB")]
     [InlineData(1024.0 * 1024 * 1024, "1 GB")]
     [InlineData(1024.0 * 1024 * 1024 * 1024, "1 TB")]
     public void BytesPicksItsUnitAtTheBoundary(double bytes, string text)
