@@ -83,6 +83,18 @@ public partial class App : Application
         StartupTrace.Mark("App startup finished");
     }
 
+    /// <summary>
+    /// Sign-out, restart or shutdown: WPF closes every window before OnExit, so the layout is
+    /// written and the windows let go first, as the tray's Exit does.
+    /// </summary>
+    protected override void OnSessionEnding(SessionEndingCancelEventArgs e)
+    {
+        base.OnSessionEnding(e);
+        if (e.Cancel) return;
+        _layout?.Dispose();
+        _sidebar?.AllowClose();
+    }
+
     protected override void OnExit(ExitEventArgs e)
     {
         _layout?.Dispose();

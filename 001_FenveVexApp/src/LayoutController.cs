@@ -926,9 +926,12 @@ public sealed class LayoutController : IDisposable
     /// stripping the layout entry so it won't be restored.</summary>
     public void RemoveInstance(Guid instanceId)
     {
-        // The bookkeeping below only runs for a live instance; any other id returns here
-        // unchanged.
-        if (!_instances.Remove(instanceId, out var instance)) { return; }
+        // A hidden item has no live instance: only its layout entry is taken out.
+        if (!_instances.Remove(instanceId, out var instance))
+        {
+            if (_current.Items.RemoveAll(i => i.InstanceId == instanceId) > 0) ScheduleSave();
+            return;
+        }
         // Every item with this id is removed, in case duplicates exist.
         _current.Items.RemoveAll(i => i.InstanceId == instanceId);
 
@@ -1527,8 +1530,9 @@ public sealed class LayoutController : IDisposable
         // written.
         if (_tearingDown) { return; } // our own teardown closing the windows — the layout is saved anyway
         if (sender is not IWidgetHost host) { return; }
-        // RemoveInstance does the cleanup; it is a no-op for an instance that was already removed.
-        RemoveInstance(host.InstanceId);
+        // RemoveInstance does the cleanup; a closed window whose instance was already removed or
+        // hidden leaves the layout as it is.
+        if (_instances.ContainsKey(host.InstanceId)) RemoveInstance(host.InstanceId);
     }
 
     private WidgetInstance? FindInstance(Guid instanceId) =>

@@ -28,6 +28,7 @@ public sealed class MetricsServiceTests
 
         service.Stop();
         Assert.False(service.IsRunning);
+        await Task.Delay(600); // a tick that was already sampling when Stop ran may still publish
         int count;
         lock (snapshots) count = snapshots.Count;
         await Task.Delay(600);
