@@ -168,6 +168,7 @@ public sealed class LayoutService : ILayoutService
     {
         if (LayoutPresets.IsPreset(name)) return false;
 
+        var activeDeleted = false;
         lock (_gate)
         {
             // Names that sanitize to the same stem map to one file, so "a/b" and "a_b" share
@@ -183,10 +184,13 @@ public sealed class LayoutService : ILayoutService
                 _active = LayoutPresets.Build(LayoutPresets.Default);
                 _activeName = LayoutPresets.Default;
                 WriteActiveName(LayoutPresets.Default);
+                activeDeleted = true;
             }
         }
 
         Log.Info($"Deleted layout '{name}'");
+        // Raised outside the lock, like Activate, once the active layout has fallen back.
+        if (activeDeleted) ActiveLayoutChanged?.Invoke(this, EventArgs.Empty);
         return true;
     }
 

@@ -53,4 +53,20 @@ public sealed class LayoutServiceTests : IDisposable
         Assert.Equal("Desk", restored!.Name);
         Assert.Equal("light", restored.Theme);
     }
+
+    [Fact]
+    public void DeletingTheActiveLayoutFallsBackToDefaultAndSaysSo()
+    {
+        var service = new LayoutService(_dir);
+        service.EnsureDefaults();
+        service.SaveAs(service.ActiveLayout, "Desk");
+        Assert.True(service.Activate("Desk"));
+        var changes = 0;
+        service.ActiveLayoutChanged += (_, _) => changes++;
+
+        Assert.True(service.Delete("Desk"));
+
+        Assert.Equal(LayoutPresets.Default, service.ActiveLayout.Name);
+        Assert.Equal(1, changes);
+    }
 }
