@@ -31,8 +31,8 @@ public sealed record GpuReading(
     /// <summary>
     /// VRAM usage as a load-gauge percentage (0–100), using the same shape as <see cref="VramLoad"/>:
     /// the absolute <see cref="VramUsedBytes"/>/<see cref="VramTotalBytes"/> ratio is the primary
-    /// source, falling back to <see cref="VramLoad"/> when the total isn't available.
+    /// source, falling back to <see cref="VramLoad"/> when the used or total bytes aren't available.
     /// </summary>
     public double? VramPercent =>
-        VramTotalBytes is > 0 ? (VramUsedBytes ?? 0) / VramTotalBytes.Value * 100.0 : VramLoad;
+        VramTotalBytes is > 0 && VramUsedBytes is { } used ? used / VramTotalBytes.Value * 100.0 : VramLoad;
 }
