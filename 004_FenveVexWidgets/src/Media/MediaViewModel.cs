@@ -166,8 +166,10 @@ public sealed class MediaViewModel : WidgetViewModel
             if (HasSession)
             {
                 HasSession = false;
+                IsPlaying = false;
                 TitleText = "Nothing playing";
                 ArtistText = string.Empty;
+                AppNameText = string.Empty;
                 StatusText = string.Empty;
                 Thumbnail = null;
             }
