@@ -117,20 +117,20 @@ public sealed class BarGraph : FrameworkElement
         var mirrored = secondary is not null;
 
         var max = Maximum;
-        // A Maximum of zero or less auto-scales to the largest value of both series. All-zero or
-        // empty data scales to 1.
+        // A Maximum of zero or less auto-scales to the largest finite value of both series, so a NaN
+        // or infinite sample cannot spoil the scale. All-zero or empty data scales to 1.
         if (max <= 0)
         {
             max = 0;
             foreach (var value in values)
             {
-                max = Math.Max(max, value);
+                if (double.IsFinite(value)) max = Math.Max(max, value);
             }
             if (secondary is not null)
             {
                 foreach (var value in secondary)
                 {
-                    max = Math.Max(max, value);
+                    if (double.IsFinite(value)) max = Math.Max(max, value);
                 }
             }
             if (max <= 0)

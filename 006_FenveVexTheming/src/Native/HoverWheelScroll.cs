@@ -28,6 +28,7 @@ public sealed class HoverWheelScroll : IDisposable
     private readonly LowLevelMouseProc _proc;
     private nint _hook;
     private nint _hwnd;
+    private bool _disposed;
 
     private delegate nint LowLevelMouseProc(int nCode, nint wParam, nint lParam);
 
@@ -63,7 +64,7 @@ public sealed class HoverWheelScroll : IDisposable
 
     private void Install()
     {
-        if (_hook != nint.Zero)
+        if (_hook != nint.Zero || _disposed)
             return;
         // Before the window has a handle no hook is set; the next MouseEnter tries again.
         _hwnd = new WindowInteropHelper(_window).Handle;
@@ -130,7 +131,8 @@ public sealed class HoverWheelScroll : IDisposable
 
         var lines = SystemParameters.WheelScrollLines > 0 ? SystemParameters.WheelScrollLines : 3;
         // One notch at three lines scrolls 3 times 16, i.e. 48 units; a positive delta scrolls up.
-        var offset = delta / 120.0 * lines * 16;
+        // Content (item-based) scrolling measures the offset in items, so there a line is one item.
+        var offset = delta / 120.0 * lines * (target.CanContentScroll ? 1 : 16);
         target.ScrollToVerticalOffset(Math.Clamp(target.VerticalOffset - offset, 0, target.ScrollableHeight));
         return true;
     }
@@ -158,7 +160,8 @@ public sealed class HoverWheelScroll : IDisposable
     }
 
     /// <summary>
-    /// Dispose only removes the hook; the window event handlers remain attached.
+    /// Dispose removes the hook for good; the window event handlers remain attached but no longer
+    /// install it.
     /// </summary>
-    public void Dispose() => Uninstall();
+    public void Dispose() { _disposed = true; Uninstall(); }
 }

@@ -51,10 +51,10 @@ public static class WindowEffects
             // Out-of-range opacity is clamped first. For example, 0.5 gives alpha 128, and 1.7
             // gives 255.
             var alpha = (int)Math.Round(Math.Clamp(tintOpacity, 0, 1) * 255.0);
-            // Packs alpha into the top byte, then R, G and B. Alpha 0x80 with tint (0x20, 0x40,
-            // 0x60) gives the bit pattern 0x80204060. Alpha of 128 or more sets the sign bit of
-            // the int.
-            var color = (alpha << 24) | (tint.R << 16) | (tint.G << 8) | tint.B;
+            // The accent gradient color is ABGR: alpha in the top byte, then B, G and R. Alpha 0x80
+            // with tint (0x20, 0x40, 0x60) gives the bit pattern 0x80604020. Alpha of 128 or more
+            // sets the sign bit of the int.
+            var color = (alpha << 24) | (tint.B << 16) | (tint.G << 8) | tint.R;
 
             var accent = new NativeMethods.AccentPolicy
             {
