@@ -176,7 +176,9 @@ internal sealed class CityLookup
         Picked = match;
         _caption.Text = "📍 " + match.Display;
         _caption.Visibility = Visibility.Visible;
+        // The in-flight search is cancelled too, so its late reply cannot reopen the popup.
         _debounce.Stop();
+        _cts?.Cancel();
         Close();
         CityPicked?.Invoke(match);
     }

@@ -247,6 +247,9 @@ public sealed class LayoutController : IDisposable
     /// the name is not an existing layout.</summary>
     public bool ActivateLayout(string name)
     {
+        // A debounced save still pending for the previous layout is written now; firing after the
+        // switch, its old snapshot would overwrite and reactivate that layout.
+        if (_saveCts is { IsCancellationRequested: false } pending) { pending.Cancel(); _layouts.SaveActive(_current.Clone()); }
         // Activate returns false for an unknown name. In that case the current layout, theme and
         // settings stay untouched.
         if (!_layouts.Activate(name))
@@ -284,6 +287,9 @@ public sealed class LayoutController : IDisposable
 
         try
         {
+            // As in ActivateLayout, a pending save of the old layout is written before the copy
+            // is made active, so it cannot land afterwards.
+            if (_saveCts is { IsCancellationRequested: false } pending) { pending.Cancel(); _layouts.SaveActive(_current.Clone()); }
             // SaveAs writes the copy under the new name. SaveActive then writes a clone, so later
             // edits to _current do not alias the stored object.
             _layouts.SaveAs(_current, name);
@@ -939,6 +945,8 @@ public sealed class LayoutController : IDisposable
             _widgetWindows.Close(windowId);
         else
             _sidebar.RemoveItem(instanceId);
+        // Removing the last visible docked widget hides the sidebar.
+        SyncSidebarVisibility();
 
         instance.ViewModel.Dispose();
         Log.Info($"Removed widget '{instance.EffectiveTitle}' ({instance.WidgetId})");

@@ -104,6 +104,8 @@ private void BuildForm(object valueSource, bool markDirty)
             _editors.Add(new EditorRow(property, editor,
                 baseline: markDirty ? null : Snapshot(editor)));
         }
+        // A group whose every row was skipped leaves no empty card behind; AddCard put it last.
+        if (card.Children.Count == 0) EditorPanel.Children.RemoveAt(EditorPanel.Children.Count - 1);
     }
 
     if (_appearance is not null) BuildWindowCard(_appearance);

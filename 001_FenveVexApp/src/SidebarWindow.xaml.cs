@@ -175,8 +175,9 @@ public sealed partial class SidebarWindow : Window
         // Any large widget widens the whole panel by 35%; for example, a 400 DIP setting becomes
         // 540 DIP.
         _expandedWidth = Math.Clamp(_settings.SidebarWidth, 240, 560) * (anyLarge ? 1.35 : 1.0);
-        // While collapsed the width is left alone; the new value applies on the next expand.
-        if (_expanded) Width = _expandedWidth;
+        // While collapsed the width is left alone; the new value applies on the next expand. While
+        // expanded, a held width animation is cleared first, or it would override the new Width.
+        if (_expanded) { BeginAnimation(WidthProperty, null); Width = _expandedWidth; }
         // Deferred to Loaded priority so the snap reads ActualWidth after layout has taken the new
         // width.
         if (IsLoaded) Dispatcher.BeginInvoke(SnapToEdge, DispatcherPriority.Loaded);

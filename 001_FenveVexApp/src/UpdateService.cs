@@ -156,9 +156,10 @@ public static class UpdateService
             exit();
             return true;
         }
-        catch (OperationCanceledException)
+        // Only a dismissal ends quietly; a timeout is reported below like any other failure.
+        catch (OperationCanceledException) when (status.DismissalToken.IsCancellationRequested)
         {
-            Log.Info("Update check or download canceled/timed out; continuing startup.");
+            Log.Info("Update check or download canceled; continuing startup.");
         }
         catch (System.ComponentModel.Win32Exception exception)
             when (exception.NativeErrorCode == 1223)

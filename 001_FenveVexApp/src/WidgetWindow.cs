@@ -199,9 +199,18 @@ namespace FenveVex.App
         event System.EventHandler? IWidgetHost.Closed { add => _hostClosed += value; remove => _hostClosed -= value; }
         /// <summary>
         /// A window that never loaded has no Closed event to run, so the view model is deactivated
-        /// directly.
+        /// and the theme and display subscriptions are removed directly.
         /// </summary>
-        public void Dispose() { if (IsLoaded) Close(); else _instance.ViewModel.Deactivate(); }
+        public void Dispose()
+        {
+            if (IsLoaded) Close();
+            else
+            {
+                _instance.ViewModel.Deactivate();
+                _theme.ThemeChanged -= OnThemeChanged;
+                SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
+            }
+        }
 
         public WindowLayer Layer => _layer;
 
@@ -483,7 +492,7 @@ namespace FenveVex.App
                 }
             }
             // A click-through card never starts a drag, even when Ctrl borrowed interactivity.
-            if (ClickThroughEnabled) return;
+            if (_clickThrough) return;
             try
             {
                 _layout.BeginManualPlacement();
@@ -653,7 +662,8 @@ namespace FenveVex.App
             (sender as System.Windows.UIElement)?.ReleaseMouseCapture();
             _layout.SetDetachedSize(_instance.Id, Width, ActualHeight);
             _layout.SetDetachedPosition(_instance.Id, Left, Top);
-            CapturePlacement();
+            // A resize from the left edge moves the window, so it is captured as a user move.
+            CapturePlacement(true);
             _layout.KeepManualPosition(_instance.Id);
             // Run after layout so the hint shows the column count at the final width.
             Dispatcher.BeginInvoke(new System.Action(UpdateResizeHint), System.Windows.Threading.DispatcherPriority.Loaded);

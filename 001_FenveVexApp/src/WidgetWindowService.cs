@@ -36,7 +36,9 @@ public sealed class WidgetWindowService : IWidgetWindowService
         window.Closed += (_, _) =>
         {
             _windows.Remove(windowId);
-            _instanceToWindow.Remove(instance.Id);
+            // A newer window for the same instance keeps its mapping.
+            if (_instanceToWindow.TryGetValue(instance.Id, out var current) && current == windowId)
+                _instanceToWindow.Remove(instance.Id);
         };
 
         // Shown only after registration so a Closed event can always find its entries.
