@@ -247,9 +247,7 @@ public sealed class LayoutController : IDisposable
     /// the name is not an existing layout.</summary>
     public bool ActivateLayout(string name)
     {
-        // A debounced save still pending for the previous layout is written now; firing after the
-        // switch, its old snapshot would overwrite and reactivate that layout.
-        if (_saveCts is { IsCancellationRequested: false } pending) { pending.Cancel(); _layouts.SaveActive(_current.Clone()); }
+        SavePendingNow();
         // Activate returns false for an unknown name. In that case the current layout, theme and
         // settings stay untouched.
         if (!_layouts.Activate(name))
@@ -287,9 +285,7 @@ public sealed class LayoutController : IDisposable
 
         try
         {
-            // As in ActivateLayout, a pending save of the old layout is written before the copy
-            // is made active, so it cannot land afterwards.
-            if (_saveCts is { IsCancellationRequested: false } pending) { pending.Cancel(); _layouts.SaveActive(_current.Clone()); }
+            SavePendingNow();
             // SaveAs writes the copy under the new name. SaveActive then writes a clone, so later
             // edits to _current do not alias the stored object.
             _layouts.SaveAs(_current, name);
@@ -1301,6 +1297,17 @@ public sealed class LayoutController : IDisposable
         // and serializing the live list while the UI enumerates it would fail.
         var snapshot = _current.Clone();
         _ = SaveAfterDelay(snapshot, cts);
+    }
+
+    /// <summary>
+    /// Writes a debounced save that is still pending right away, before the active layout changes;
+    /// firing after the switch, its old snapshot would overwrite and reactivate the previous layout.
+    /// </summary>
+    private void SavePendingNow()
+    {
+        if (_saveCts is not { IsCancellationRequested: false } pending) { return; }
+        pending.Cancel();
+        _layouts.SaveActive(_current.Clone());
     }
 
     private async Task SaveAfterDelay(Layout snapshot, CancellationTokenSource cts)
