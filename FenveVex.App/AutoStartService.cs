@@ -39,7 +39,7 @@ public sealed class AutoStartService
         {
             // Only DeskStats's own task counts; the legacy "FenveVex" task is
             // removed by Apply.
-            return RunSchtasks("/Query /TN \"DeskStats\"") == 0;
+            return RunSchtasks($"/Query /TN \"{TaskName}\"") == 0;
         }
     }
 
@@ -71,9 +71,9 @@ public sealed class AutoStartService
             {
                 RemoveLegacyRunKey(); // clean up the legacy HKCU Run entry
                 // Remove the pre-rebrand "FenveVex" logon task if it still exists.
-                if (RunSchtasks("/Query /TN \"FenveVex\"") == 0)
+                if (RunSchtasks($"/Query /TN \"{LegacyTaskName}\"") == 0)
                 {
-                    RunSchtasks("/Delete /F /TN \"FenveVex\"");
+                    RunSchtasks($"/Delete /F /TN \"{LegacyTaskName}\"");
                 }
 
                 if (enable)
@@ -90,9 +90,9 @@ public sealed class AutoStartService
                 }
                 else
                 {
-                    if (RunSchtasks("/Query /TN \"DeskStats\"") == 0)
+                    if (RunSchtasks($"/Query /TN \"{TaskName}\"") == 0)
                     {
-                        RunSchtasks("/Delete /F /TN \"DeskStats\"");
+                        RunSchtasks($"/Delete /F /TN \"{TaskName}\"");
                     }
                 }
             }

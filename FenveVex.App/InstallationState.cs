@@ -10,7 +10,7 @@ public static class InstallationState
         if (string.IsNullOrWhiteSpace(instance) || instance == settings.InstallationInstance) return false;
         // The current layout is kept under a unique backup name before the default replaces it.
         layouts.SaveAs(layouts.ActiveLayout, "Before reinstall " + Guid.NewGuid().ToString("N")[..8]);
-        layouts.SaveActive(LayoutPresets.Build("Default"));
+        layouts.SaveActive(LayoutPresets.Build(LayoutPresets.Default));
         settings.InstallationInstance = instance;
         settings.DisplayMode = "widgets";
         return true;

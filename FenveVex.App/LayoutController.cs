@@ -661,26 +661,26 @@ public sealed class LayoutController : IDisposable
         WidgetPlacement? placement = null;
         if (!docked && item is not null)
         {
-            var source0 = item.Placement;
+            var original = item.Placement;
             placement = new WidgetPlacement
             {
                 Docked = false,
-                X = source0.X + 28,
-                Y = source0.Y + 28,
-                MonitorDeviceId = source0.MonitorDeviceId,
-                MonitorOffsetX = source0.MonitorOffsetX + 28,
-                MonitorOffsetY = source0.MonitorOffsetY + 28,
-                HeightLimit = source0.HeightLimit,
-                Width = source0.Width,
-                Height = source0.Height,
-                Opacity = source0.Opacity,
-                AlwaysOnTop = source0.AlwaysOnTop,
-                Layer = source0.Layer,
-                Theme = source0.Theme,
-                LargeSize = source0.LargeSize,
-                ClickThrough = source0.ClickThrough,
-                SnapToGrid = source0.SnapToGrid,
-                MonitorIndex = source0.MonitorIndex
+                X = original.X + 28,
+                Y = original.Y + 28,
+                MonitorDeviceId = original.MonitorDeviceId,
+                MonitorOffsetX = original.MonitorOffsetX + 28,
+                MonitorOffsetY = original.MonitorOffsetY + 28,
+                HeightLimit = original.HeightLimit,
+                Width = original.Width,
+                Height = original.Height,
+                Opacity = original.Opacity,
+                AlwaysOnTop = original.AlwaysOnTop,
+                Layer = original.Layer,
+                Theme = original.Theme,
+                LargeSize = original.LargeSize,
+                ClickThrough = original.ClickThrough,
+                SnapToGrid = original.SnapToGrid,
+                MonitorIndex = original.MonitorIndex
             };
         }
 

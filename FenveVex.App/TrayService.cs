@@ -10,6 +10,7 @@ using FenveVex.Core.Diagnostics;
 using FenveVex.Layouts;
 using FenveVex.Monitoring;
 using FenveVex.Monitoring.Hardware;
+using FenveVex.SDK.Widgets;
 using FenveVex.Theming;
 
 namespace FenveVex.App;
@@ -19,7 +20,7 @@ public sealed class TrayService : IDisposable
     /// <summary>
     /// Categories to keep out of the Add widget menu.
     /// </summary>
-    private static readonly HashSet<string> HiddenCategories = new(StringComparer.OrdinalIgnoreCase) { "system" };
+    private static readonly HashSet<string> HiddenCategories = new(StringComparer.OrdinalIgnoreCase) { WidgetCategories.System };
 
     private readonly LayoutController _layout;
     private readonly IWidgetRegistry _registry;
@@ -119,15 +120,14 @@ public sealed class TrayService : IDisposable
             var categoryItem = new MenuItem { Header = Capitalize(category) };
             foreach (var widget in _registry.ByCategory(category).OrderBy(w => w.DisplayName))
             {
-                var existing = widget;
                 var item = new MenuItem
                 {
-                    Header = existing.DisplayName,
-                    ToolTip = existing.Description,
+                    Header = widget.DisplayName,
+                    ToolTip = widget.Description,
                     IsCheckable = true,
-                    IsChecked = _layout.IsWidgetShown(existing.Id),
+                    IsChecked = _layout.IsWidgetShown(widget.Id),
                 };
-                item.Click += (_, _) => _layout.ToggleWidget(existing.Id);
+                item.Click += (_, _) => _layout.ToggleWidget(widget.Id);
                 categoryItem.Items.Add(item);
             }
 
@@ -144,9 +144,8 @@ public sealed class TrayService : IDisposable
 
         // -- Layouts ---------------------------------------------------------
         var layouts = new MenuItem { Header = "Layouts" };
-        foreach (var name in _layout.LayoutNames)
+        foreach (var layoutName in _layout.LayoutNames)
         {
-            var layoutName = name;
             var item = new MenuItem
             {
                 Header = layoutName,
@@ -211,9 +210,8 @@ public sealed class TrayService : IDisposable
         // -- Widgets (per-widget state) -------------------------------------
         var widgets = new MenuItem { Header = "Widgets" };
         var instances = _layout.LayoutItems;
-        foreach (var instance in instances)
+        foreach (var current in instances)
         {
-            var current = instance;
             // Renamed instances show by their title.
             var title = current.TitleOverride ?? _registry.Find(current.WidgetId)?.DisplayName ?? current.WidgetId;
 

@@ -17,7 +17,6 @@ using FenveVex.SDK.WindowManagement;
 using FenveVex.Theming;
 using FenveVex.Theming.Controls;
 using FenveVex.Theming.Native;
-using StandardWindowLayer = FenveVex.Theming.Native.WindowLayer;
 
 namespace FenveVex.App
 {
@@ -150,7 +149,7 @@ namespace FenveVex.App
                     // isn't cut off at the screen height. The WmGetMinMaxInfo hook below keeps
                     // lifting the vertical cap on every later query.
                     Marshal.StructureToPtr(new MinMaxInfo { MaxSize = new PixelPoint { X = 32767, Y = 32767 }, MaxTrackSize = new PixelPoint { X = 32767, Y = 32767 } }, size, false);
-                    SendMessage(new WindowInteropHelper(this).Handle, 0x0024, IntPtr.Zero, size);
+                    SendMessage(new WindowInteropHelper(this).Handle, WmGetMinMaxInfo, IntPtr.Zero, size);
                 }
                 finally { Marshal.FreeHGlobal(size); }
                 ApplyChrome();
@@ -762,7 +761,7 @@ namespace FenveVex.App
             var menu = new ContextMenu { PlacementTarget = this };
 
             var layerMenu = new MenuItem { Header = "Layer" };
-            void AddLayer(string header, StandardWindowLayer layer)
+            void AddLayer(string header, WindowLayer layer)
             {
                 var item = new MenuItem { Header = header, IsCheckable = true, IsChecked = _layer == layer };
                 item.Click += (_, _) => SetLayer(layer);
@@ -780,7 +779,7 @@ namespace FenveVex.App
             var opacityMenu = new MenuItem { Header = "Background opacity" };
             foreach (var level in new[] { 0.0, 0.2, 0.4, 0.6, 0.8, 1.0 })
             {
-                var percent = (int)System.Math.Round(level * 100);
+                var percent = (int)Math.Round(level * 100);
                 var item = new MenuItem
                 {
                     Header = percent == 0 ? "0% (text only)" : $"{percent}%",
