@@ -16,10 +16,10 @@ public sealed class WidgetAttribute : Attribute
 
     public string DisplayName { get; }
 
+    public string Description { get; set; } = string.Empty;
+
     /// <summary>
     /// Category defaults to the system category.
     /// </summary>
-    public string Description { get; set; } = string.Empty;
-
     public string Category { get; set; } = WidgetCategories.System;
 }

@@ -28,8 +28,6 @@ public static class WidgetSettingsSerializer
             return null;
         }
 
-        object? result = JsonSerializer.Deserialize(json, settingsType, JsonDefaults.Options);
-
-        return (WidgetSettings?)result;
+        return (WidgetSettings?)JsonSerializer.Deserialize(json, settingsType, JsonDefaults.Options);
     }
 }
