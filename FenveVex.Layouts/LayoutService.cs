@@ -172,7 +172,7 @@ public sealed class LayoutService : ILayoutService
         lock (_gate)
         {
             // Names that sanitize to the same stem map to one file, so "a/b" and "a_b" share
-            // a.json... rather, they share "a_b.json".
+            // "a_b.json".
             var file = FilePathFor(name);
             if (!File.Exists(file)) return false;
 
@@ -245,8 +245,7 @@ public sealed class LayoutService : ILayoutService
 
     private string FilePathFor(string name)
     {
-        string safe = Sanitize(name);
-        return Path.Combine(_directory, $"{safe}.json");
+        return Path.Combine(_directory, $"{Sanitize(name)}.json");
     }
 
     /// <summary>Returns all *.json files in the layouts directory, excluding the active.txt pointer file.</summary>

@@ -7,11 +7,11 @@ public static class LayoutPresets
 {
     /// <summary>Display names of the built-in presets, in display order.</summary>
     public static IReadOnlyList<string> Names { get; } =
-        new[] { "Default", "Minimal", "Gaming", "Work", "Streaming" };
+        new[] { Default, Minimal, Gaming, Work, Streaming };
 
     /// <summary>
-    /// These constants must match the entries in Names exactly, because Build switches on them and
-    /// TryGet passes it the canonical spelling from Names.
+    /// The canonical preset names: Build switches on them, and TryGet passes it the spelling from
+    /// Names.
     /// </summary>
     public const string Default = "Default";
     public const string Minimal = "Minimal";

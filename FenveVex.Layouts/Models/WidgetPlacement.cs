@@ -28,7 +28,7 @@ public sealed class WidgetPlacement
     public double MonitorOffsetX { get; set; }
     public double MonitorOffsetY { get; set; }
     /// <summary>
-    /// Zero is the unset value; no code shown interprets it.
+    /// Zero is the unset value; it is stored and copied, but nothing reads it to size a window.
     /// </summary>
     public double HeightLimit { get; set; }
     public string? Theme { get; set; }
