@@ -39,15 +39,15 @@ public sealed class MetricsService : IMetricsService, IDisposable
     private readonly Stopwatch _watch = new();
     private readonly MetricsOptions _options;
 
-    private LibreHardwareMonitor.Hardware.Computer? _computer;
-    private LibreHardwareMonitor.Hardware.IHardware? _cpuHardware;
-    private LibreHardwareMonitor.Hardware.IHardware? _ramHardware;
-    private IReadOnlyList<LibreHardwareMonitor.Hardware.IHardware> _gpuHardware = Array.Empty<LibreHardwareMonitor.Hardware.IHardware>();
-    private LibreHardwareMonitor.Hardware.IHardware? _board;
+    private Computer? _computer;
+    private IHardware? _cpuHardware;
+    private IHardware? _ramHardware;
+    private IReadOnlyList<IHardware> _gpuHardware = Array.Empty<IHardware>();
+    private IHardware? _board;
     private DriveSampler? _driveSampler;
     private NetworkSampler? _networkSampler;
     private readonly CpuFallbackSampler _cpuFallback = new();
-    private readonly FenveVex.Monitoring.Hardware.AmdPowerTelemetry _amdPower = new();
+    private readonly AmdPowerTelemetry _amdPower = new();
     private IHardware[] _cpuNodes = Array.Empty<IHardware>();
     private readonly bool _sensorsUnsupported = RuntimeInformation.OSArchitecture == Architecture.Arm64;
     private string? _sensorHint;
@@ -122,7 +122,7 @@ public sealed class MetricsService : IMetricsService, IDisposable
 
         try
         {
-            var computer = new LibreHardwareMonitor.Hardware.Computer
+            var computer = new Computer
             {
                 IsCpuEnabled = true,
                 IsGpuEnabled = true,
@@ -269,7 +269,7 @@ public sealed class MetricsService : IMetricsService, IDisposable
                     // below supplies a system-wide figure instead of one node's.
                     if (cpu is not null && _cpuNodes.Length > 1)
                     {
-                        var packages = _cpuNodes.Select(ReadPerformanceCpu).Where(r => r is not null).Select(r => r!).ToList();
+                        var packages = _cpuNodes.Select(ReadCpuNode).Where(r => r is not null).Select(r => r!).ToList();
                         var temp = packages.Max(r => r.TemperatureC);
                         // Packages without a power reading count as zero; a total of zero keeps
                         // the first node's own value.
@@ -373,5 +373,5 @@ public sealed class MetricsService : IMetricsService, IDisposable
         }).Wait(TimeSpan.FromMilliseconds(1200));
     }
 
-    private CpuReading? ReadPerformanceCpu(LibreHardwareMonitor.Hardware.IHardware node) => SensorCatalog.ReadCpu(node, _board);
+    private CpuReading? ReadCpuNode(IHardware node) => SensorCatalog.ReadCpu(node, _board);
 }

@@ -70,14 +70,14 @@ public static class SensorCatalog
                 .Where(x => x.Match.Success)
                 .OrderBy(x => int.Parse(x.Match.Groups[2].Value))
                 .ToList();
-            var avg = clockSensors
+            var coreClocks = clockSensors
                 .Select(x => Value(x.Sensor))
                 .Where(v => v.HasValue)
                 .Select(v => v!.Value)
                 .ToList();
             // Null rather than 0 when no core clock has a value, so the dashboard can show the
             // reading as missing.
-            var avgMhz = avg.Count == 0 ? (double?)null : avg.Average();
+            var avgMhz = coreClocks.Count == 0 ? (double?)null : coreClocks.Average();
 
             var voltage = sensors.FirstOrDefault(s => s.SensorType == SensorType.Voltage && s.Name.Contains("Core", System.StringComparison.OrdinalIgnoreCase) && Value(s) is > 0)
                 ?? sensors.FirstOrDefault(s => s.SensorType == SensorType.Voltage && Value(s) is > 0)
@@ -94,7 +94,7 @@ public static class SensorCatalog
             // Zero or negative temperature, voltage, fan and package power are reported as missing
             // rather than as a value.
             return new CpuReading(name, load, avgMhz, Positive(Value(temperature)), Positive(Value(voltage)), Positive(Value(fan)),
-                cores.Count > 0 ? cores : null, avg.Count > 0 ? avg : null, Positive(packagePower), false);
+                cores.Count > 0 ? cores : null, coreClocks.Count > 0 ? coreClocks : null, Positive(packagePower), false);
         }
         catch
         {
@@ -272,8 +272,8 @@ public static class SensorCatalog
                 && hardware.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel;
             // Every graphics power sensor goes under a group holding that card's name, so several
             // cards' power values stay apart.
-            var g = isGpuPower ? "GPU · " + hardware.Name : group;
-            result.Add(new SensorReading(g, s.Name, kind, v));
+            var sensorGroup = isGpuPower ? "GPU · " + hardware.Name : group;
+            result.Add(new SensorReading(sensorGroup, s.Name, kind, v));
         }
     }
 
