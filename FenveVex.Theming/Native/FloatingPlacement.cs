@@ -116,9 +116,9 @@ public static class FloatingPlacement
 
         // Without padding, each side defaults to the widget inset, giving a gap of 20 between
         // cards.
-        var padding0 = padding ?? new Thickness(WidgetInset);
-        var horizontalGap = Math.Clamp(padding0.Left, 0, 100) + Math.Clamp(padding0.Right, 0, 100);
-        var verticalGap = Math.Clamp(padding0.Top, 0, 100) + Math.Clamp(padding0.Bottom, 0, 100);
+        var cardPadding = padding ?? new Thickness(WidgetInset);
+        var horizontalGap = Math.Clamp(cardPadding.Left, 0, 100) + Math.Clamp(cardPadding.Right, 0, 100);
+        var verticalGap = Math.Clamp(cardPadding.Top, 0, 100) + Math.Clamp(cardPadding.Bottom, 0, 100);
         var scale = 1.0;
         // Shrinking stops once scale reaches 0.01 or less, so a page that never fits is still laid
         // out at that smallest scale.

@@ -214,9 +214,9 @@ public static class MonitorGeometry {
             _                              => $"Middle {at}"
         };
         string vertical = string.Empty;
-        var column_ = columns[at];
-        if (column_.Count > 1) {
-            var stacked = column_.OrderBy(x => x.BoundsDip.Top).ToList();
+        var ownColumn = columns[at];
+        if (ownColumn.Count > 1) {
+            var stacked = ownColumn.OrderBy(x => x.BoundsDip.Top).ToList();
             // Rows within a column are ranked by their top edge. Any row that is neither first nor
             // last reads "centre".
             int row = stacked.IndexOf(m);
