@@ -13,7 +13,7 @@ public sealed class ViewBindingTests
     private static readonly Assembly Widgets = typeof(CpuViewModel).Assembly;
 
     private static string SourceFolder([System.Runtime.CompilerServices.CallerFilePath] string file = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", "004_FenveVexWidgets", "src"));
+        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", "FenveVex.Widgets"));
 
     public static TheoryData<string> Views()
     {

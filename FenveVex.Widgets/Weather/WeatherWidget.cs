@@ -11,7 +11,7 @@ namespace FenveVex.Widgets.Weather;
     "weather",
     "Weather",
     Description = "Current conditions, air quality and forecast. Weather data by Open-Meteo.com",
-    Category = "internet")]
+    Category = WidgetCategories.Internet)]
 public sealed class WeatherWidget : WidgetBase<WeatherSettings, WeatherViewModel>
 {
     public override string Id => "weather";
@@ -21,7 +21,7 @@ public sealed class WeatherWidget : WidgetBase<WeatherSettings, WeatherViewModel
     /// </summary>
     public override string Description =>
         "Current conditions, air quality, hourly and daily forecast. Weather data by Open-Meteo.com (CC BY 4.0).";
-    public override string Category => "internet";
+    public override string Category => WidgetCategories.Internet;
 
     protected override WeatherViewModel CreateViewModel(IServiceProvider services, WeatherSettings settings) =>
         new(services.GetMarshaller(), settings);

@@ -8,12 +8,12 @@ namespace FenveVex.Widgets.Network;
 /// <summary>
 /// The id "network" here must match Id below.
 /// </summary>
-[Widget("network", "Network", Description = "Download/upload rates with adapters and IP", Category = "hardware")]
+[Widget("network", "Network", Description = "Download/upload rates with adapters and IP", Category = WidgetCategories.Hardware)]
 public sealed class NetworkWidget : WidgetBase<NetworkSettings, NetworkViewModel> {
     public override string Id => "network";
     public override string DisplayName => "Network";
     public override string Description => "Download and upload rates, adapter and IP address";
-    public override string Category => "hardware";
+    public override string Category => WidgetCategories.Hardware;
 
     /// <summary>
     /// The view model gets the marshaller from the service provider. The settings instance is

@@ -57,12 +57,12 @@ public sealed class PowerViewModel : WidgetViewModel {
     }
 }
 
-[Widget("power", "Hardware power", Description = "CPU, GPU and supported PSU power readings with explicit measurement scopes", Category = "hardware")]
+[Widget("power", "Hardware power", Description = "CPU, GPU and supported PSU power readings with explicit measurement scopes", Category = WidgetCategories.Hardware)]
 public sealed class PowerWidget : WidgetBase<PowerSettings, PowerViewModel> {
     public override string Id => "power";
     public override string DisplayName => "Hardware power";
     public override string Description => "CPU, GPU and supported PSU power readings";
-    public override string Category => "hardware";
+    public override string Category => WidgetCategories.Hardware;
 
     protected override PowerViewModel CreateViewModel(IServiceProvider services, PowerSettings settings)
         => new(services.GetMarshaller(), settings);

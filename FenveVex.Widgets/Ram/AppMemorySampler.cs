@@ -27,8 +27,8 @@ internal static class AppMemorySampler
             // WebView2.
             while (owner.Name.Equals("msedgewebview2", StringComparison.OrdinalIgnoreCase)
                    && byId.TryGetValue(owner.ParentId, out var parent) && seen.Add(parent.Id)) owner = parent;
-            if (!groups.TryGetValue(owner.Name, out var List)) groups[owner.Name] = List = [];
-            List.Add(process);
+            if (!groups.TryGetValue(owner.Name, out var group)) groups[owner.Name] = group = [];
+            group.Add(process);
         }
 
         // Details list the owner's own name first, then helpers alphabetically, e.g. "brave.exe

@@ -6,7 +6,7 @@ using FenveVex.Widgets.Common;
 namespace FenveVex.Widgets.Drive;
 
 /// <summary>Storage widget: drive capacity rings plus read/write throughput.</summary>
-[Widget("drive", "Storage", Description = "Drive capacity and disk I/O rates", Category = "hardware")]
+[Widget("drive", "Storage", Description = "Drive capacity and disk I/O rates", Category = WidgetCategories.Hardware)]
 public sealed class DriveWidget : WidgetBase<DriveSettings, DriveViewModel>
 {
     public override string Id => "drive";
@@ -15,7 +15,7 @@ public sealed class DriveWidget : WidgetBase<DriveSettings, DriveViewModel>
 
     public override string Description => "Drive capacity usage and disk read/write rates";
 
-    public override string Category => "hardware";
+    public override string Category => WidgetCategories.Hardware;
 
     /// <summary>
     /// The settings instance is shared with the view model, so its Options reads the same object

@@ -8,13 +8,13 @@ namespace FenveVex.Widgets.Ram;
 /// <summary>
 /// Id and category here match the overrides below.
 /// </summary>
-[Widget("ram", "Memory", Description = "RAM usage percent, used/total and history", Category = "hardware")]
+[Widget("ram", "Memory", Description = "RAM usage percent, used/total and history", Category = WidgetCategories.Hardware)]
 public sealed class RamWidget : WidgetBase<RamSettings, RamViewModel>
 {
     public override string Id => "ram";
     public override string DisplayName => "Memory (RAM)";
     public override string Description => "RAM usage percent, used/total amount and history";
-    public override string Category => "hardware";
+    public override string Category => WidgetCategories.Hardware;
 
     /// <summary>
     /// The marshaller comes from the host's service provider.

@@ -8,7 +8,7 @@ namespace FenveVex.Widgets.Sensors;
 /// <summary>
 /// The attribute values mirror the overrides below.
 /// </summary>
-[Widget("sensors", "Sensors", Description = "CPU / GPU temperatures, fans and every temperature sensor", Category = "hardware")]
+[Widget("sensors", "Sensors", Description = "CPU / GPU temperatures, fans and every temperature sensor", Category = WidgetCategories.Hardware)]
 public sealed class SensorsWidget : WidgetBase<SensorsSettings, SensorsViewModel>
 {
     /// <summary>
@@ -17,7 +17,7 @@ public sealed class SensorsWidget : WidgetBase<SensorsSettings, SensorsViewModel
     public override string Id => "sensors";
     public override string DisplayName => "Hardware sensors";
     public override string Description => "CPU / GPU temperatures, fans and every temperature sensor";
-    public override string Category => "hardware";
+    public override string Category => WidgetCategories.Hardware;
 
     protected override SensorsViewModel CreateViewModel(IServiceProvider services, SensorsSettings settings)
         => new(services.GetMarshaller(), settings);

@@ -9,14 +9,14 @@ namespace FenveVex.Widgets.Gpu;
 /// The attribute and the override properties have to carry the same id and category.
 /// </summary>
 [Widget("gpu", "GPU", Description = "GPU load, VRAM, temperature and clock",
-        Category = "hardware")]
+        Category = WidgetCategories.Hardware)]
 public sealed class GpuWidget : WidgetBase<GpuSettings, GpuViewModel>
 {
     public override string Id => "gpu";
     public override string DisplayName => "GPU";
     public override string Description => "GPU load, VRAM usage, temperature and clock speed";
 
-    public override string Category => "hardware";
+    public override string Category => WidgetCategories.Hardware;
 
     /// <summary>
     /// Built just like the media widget: the shared marshaller plus this widget's settings.

@@ -10,7 +10,7 @@ namespace FenveVex.Widgets.Clock;
 [Widget("clock",
         "Date & Time",
         Description = "Clock with date and a month calendar",
-        Category = "time")]
+        Category = WidgetCategories.Time)]
 public sealed class ClockWidget : WidgetBase<ClockSettings, ClockViewModel>
 {
     /// <summary>
@@ -19,7 +19,7 @@ public sealed class ClockWidget : WidgetBase<ClockSettings, ClockViewModel>
     public override string Id => "clock";
     public override string DisplayName => "Date & Time";
     public override string Description => "Clock with date and a month calendar";
-    public override string Category => "time";
+    public override string Category => WidgetCategories.Time;
 
     /// <summary>
     /// The marshaller comes from the host services, and the settings are the persisted

@@ -9,13 +9,13 @@ namespace FenveVex.Widgets.Media;
 /// The attribute and the override properties below carry the same id, name and category and have to
 /// be kept matching.
 /// </summary>
-[Widget("media", "Now Playing", Description = "Currently playing media title, artist and album art", Category = "system")]
+[Widget("media", "Now Playing", Description = "Currently playing media title, artist and album art", Category = WidgetCategories.System)]
 public sealed class MediaWidget : WidgetBase<MediaSettings, MediaViewModel>
 {
     public override string Id => "media";
     public override string DisplayName => "Now Playing";
     public override string Description => "Currently playing media title, artist and album art via Windows Media Control";
-    public override string Category => "system";
+    public override string Category => WidgetCategories.System;
 
     /// <summary>
     /// The view model gets the shared thread marshaller from the service provider together with
