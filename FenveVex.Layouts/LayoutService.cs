@@ -206,7 +206,7 @@ public sealed class LayoutService : ILayoutService
         try
         {
             // The validator accepts content only if it deserializes to a Layout with a non-blank
-            // Name; what UserDataGuard does on rejection lies inside that helper.
+            // Name; a rejected file is replaced by its backup when that one is accepted.
             var json = UserDataGuard.ReadWithBackup(file, content =>
             {
                 var candidate = JsonSerializer.Deserialize<Layout>(content, JsonDefaults.Options);
