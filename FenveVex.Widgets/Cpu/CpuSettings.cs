@@ -12,8 +12,8 @@ public sealed class CpuSettings : WidgetSettings
     public bool ShowPerCore { get; set; } = true;
 
     /// <summary>
-    /// MaxSource presumably lowers the slider ceiling to the machine's thread count; 256 is the
-    /// fixed upper bound.
+    /// MaxSource lowers the slider ceiling to the machine's thread count; 256 is the fixed upper
+    /// bound.
     /// </summary>
     [Setting("Cores shown", Group = "Sections", Order = 3, Min = 1, Max = 256, Unit = "cores",
         MaxSource = "cpuThreads")]
