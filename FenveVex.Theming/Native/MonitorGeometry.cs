@@ -52,9 +52,9 @@ public static class MonitorGeometry {
                         dpiY,
                         (info.dwFlags & 1u) != 0) {
                         Number = DisplayNumber(info.szDevice) ?? index + 1,
-                        FriendlyName = names.TryGetValue(info.szDevice, out var n) ? n.Item1 : string.Empty,
-                        DeviceId     = names.TryGetValue(info.szDevice, out n) && n.Item2.Length > 0
-                            ? n.Item2 : info.szDevice });
+                        FriendlyName = names.TryGetValue(info.szDevice, out var n) ? n.Friendly : string.Empty,
+                        DeviceId     = names.TryGetValue(info.szDevice, out n) && n.Monitor.Length > 0
+                            ? n.Monitor : info.szDevice });
                 }
             } catch {
                 // One bad handle shouldn't sink the rest — keep going so the caller
@@ -150,7 +150,7 @@ public static class MonitorGeometry {
     /// </summary>
     public static IReadOnlyList<(MonitorDescriptor Monitor, string Label)> DescribeMonitors() {
         var all = EnumerateMonitors();
-        List<(MonitorDescriptor, string)> rows = [];
+        List<(MonitorDescriptor Monitor, string Label)> rows = [];
         // Rows are ordered left to right, then top to bottom. Each position is re-enumerated on
         // every call, so the order follows the current layout.
         foreach (var m in all.OrderBy(x => x.BoundsDip.Left).ThenBy(x => x.BoundsDip.Top)) {
@@ -165,7 +165,7 @@ public static class MonitorGeometry {
 
         // A monitor with no identifying model has nothing but its size to tell it by,
         // and two such displays produce the same label.
-        var duplicated = rows.GroupBy(l => l.Item2).Where(g => g.Count() > 1).ToList();
+        var duplicated = rows.GroupBy(l => l.Label).Where(g => g.Count() > 1).ToList();
         foreach (var group in duplicated) {
             int n = 1;
             foreach (var m in group.ToList()) {
@@ -173,7 +173,7 @@ public static class MonitorGeometry {
                 // rewritten with its suffix, the next IndexOf lands on the following duplicate, so
                 // each row gets its own running number.
                 int at = rows.IndexOf(m);
-                rows[at] = (m.Item1, $"{m.Item2} ({n++})");
+                rows[at] = (m.Monitor, $"{m.Label} ({n++})");
             }
         }
         return rows;
