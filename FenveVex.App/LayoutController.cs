@@ -1658,12 +1658,12 @@ public sealed class LayoutController : IDisposable
                 for (int i = 0; i < batch.Length; i++)
                 {
                     var p = batch[i].Placement;
-                    p.X = results[i].Item1.X;
-                    p.Y = results[i].Item1.Y;
-                    p.Width = results[i].Item1.Width;
-                    p.Height = results[i].Item1.Height;
-                    // Item2 is the height limit for that slot and is stored on the placement.
-                    p.HeightLimit = results[i].Item2;
+                    p.X = results[i].Rect.X;
+                    p.Y = results[i].Rect.Y;
+                    p.Width = results[i].Rect.Width;
+                    p.Height = results[i].Rect.Height;
+                    // The arrangement's scale (0: no uniform scale) is stored as the height limit.
+                    p.HeightLimit = results[i].Scale;
                     // Windows that do not exist yet are skipped. They are created later at the
                     // stored X and Y.
                     if (_detachedWindows.TryGetValue(batch[i].InstanceId, out var wid)) _widgetWindows.MoveTo(wid, p.X, p.Y);
